@@ -489,7 +489,7 @@ namespace MitaVia
                     "Atualizacao verificada e assinada.\n\nArquivos que precisam ser instalados ou reparados: " +
                     pending.Count + "\nDownload: " + HumanSize(totalDownload) +
                     "\n\nDeseja continuar? Uma copia dos arquivos antigos sera preservada.",
-                    "Northwind Realms - Atualizacao",
+                    "ZentaBex - Atualizacao",
                     MessageBoxButton.YesNo, MessageBoxImage.Question);
                 if (answer != MessageBoxResult.Yes)
                 {
