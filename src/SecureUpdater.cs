@@ -161,7 +161,7 @@ namespace MitaVia
         /// </summary>
         public List<PatchFile> ParseManifest(byte[] bytes)
         {
-            XDocument doc = new XDocument();
+            XDocument doc;
             XmlReaderSettings settings = new XmlReaderSettings
             {
                 DtdProcessing = DtdProcessing.Prohibit,
@@ -271,8 +271,7 @@ namespace MitaVia
 
         private static Uri FileUri(Uri baseUrl, string relative)
         {
-            const string separator = "/";
-            string encoded = string.Join(separator,
+            string encoded = string.Join("/",
                 relative.Replace('\\', '/').Split(new[] { '/' })
                     .Select(x => Uri.EscapeDataString(x)).ToArray());
             Uri dir = new Uri(baseUrl.AbsoluteUri.TrimEnd('/') + "/");
@@ -388,8 +387,8 @@ namespace MitaVia
                 using (MemoryStream memory = new MemoryStream(bytes))
                 using (XmlReader reader = XmlReader.Create(memory, settings))
                 {
-                    XDocument doc2 = XDocument.Load(reader);
-                    version = (string)doc2.Root.Attribute("version") ?? "";
+                    XDocument doc = XDocument.Load(reader);
+                    version = (string)doc.Root.Attribute("version") ?? "";
                 }
                 var readiness = new Readiness {
                     Version = version,
