@@ -226,11 +226,10 @@ public class LauncherWindow : Window {
         filesBaseUrl = GetElement(root, "filesBaseUrl");
         statusUrl = GetElement(root, "statusUrl");
         string site = GetElement(root, "siteUrl");
-        string discord = GetElement(root, "discordUrl");
         // An empty site value keeps the built-in default. The other link is taken as is, and an
         // empty value disables its button.
         if (!string.IsNullOrWhiteSpace(site)) siteUrl = site;
-        discordUrl = discord;
+        discordUrl = GetElement(root, "discordUrl");
     }
 
     static string GetElement(XElement root, string name) {
@@ -247,7 +246,7 @@ public class LauncherWindow : Window {
         return XmlReader.Create(path, settings);
     }
 
-    void SetServerIndicator(string label, System.Windows.Media.Brush color) {
+    void SetServerIndicator(string label, Brush color) {
         if (serverStatusText != null) {
             serverStatusText.Text = label;
             serverStatusText.Foreground = color;
